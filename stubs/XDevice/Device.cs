@@ -69,7 +69,14 @@ namespace XDevice
 				{
 					Console.WriteLine("connected");
 					stream = client.GetStream();
-					Serve();
+					try
+					{
+						Serve();
+					}
+					catch (IOException)
+					{
+					}
+					Console.WriteLine("disconnected");
 				}
 		}
 

@@ -547,7 +547,7 @@ namespace XConsole
 
 		public void Upload(string strFile)
 		{
-			int nIndex = strFile.LastIndexOf('\\');
+			int nIndex = strFile.LastIndexOf(Path.DirectorySeparatorChar);
 			if (nIndex >= 0)
 			{
 				strPackedDataFile = strFile;
@@ -1208,7 +1208,7 @@ namespace XConsole
 					if (bUploadPass)
 					{
 						bUploadPass = false;
-						doc.XmlDatSave(nDev, strUploadFolder + "\\Preset" + sys.NumToStr(nLoadProg + 1, 2, 0) +
+						doc.XmlDatSave(nDev, strUploadFolder + Path.DirectorySeparatorChar + "Preset" + sys.NumToStr(nLoadProg + 1, 2, 0) +
 							"_" + doc.strDevProgName[nDev, nLoadProg] + ".xdat", true);
 						if (++nLoadProg >= 30)
 						{

@@ -165,9 +165,10 @@ namespace XConsole
 			Send(nDev, true);
 		}
 
+		// The up sync that is required waits until the device answers: the meter read asks first
 		public void ReadMeter(int nDev)
 		{
-			if (port[nDev].bUpSyncRequired)
+			if (port[nDev].bUpSyncRequired && !port[nDev].bCommError)
 				port[nDev].UpSync(false);
 			else
 				Send(false, datInfo.GetModFromTitle("Int_MTR0"), nDev, -1, -1, -1, -1, -1);
