@@ -173,6 +173,7 @@ public class PortTests : IDisposable
 	{
 		string strPty = "/dev/ttyUSB8";
 		StartDevice();
+		File.Delete(strPty);
 		using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + strPty + " tcp:127.0.0.1:" + dev.nPort))
 			try
 			{
@@ -183,6 +184,8 @@ public class PortTests : IDisposable
 			finally
 			{
 				socat.Kill();
+				socat.WaitForExit();
+				File.Delete(strPty);
 			}
 	}
 
