@@ -185,6 +185,9 @@ namespace XConsole
 			try
 			{
 				bSocketTrying = true;
+				// A socket whose connect failed or whose link was lost cannot connect again: each try takes a new one
+				portSocket.Close();
+				portSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 				portSocket.BeginConnect(new IPAddress(nIPAdr), nIPPort, new AsyncCallback(SocketConnectCallback), portSocket);
 			}
 			catch
@@ -206,8 +209,7 @@ namespace XConsole
 			bSocketTrying = false;
 			try
 			{
-				if (ar.CompletedSynchronously)
-					((Socket)ar.AsyncState).EndConnect(ar);
+				((Socket)ar.AsyncState).EndConnect(ar);
 			}
 			catch
 			{
@@ -253,11 +255,19 @@ namespace XConsole
 			}
 			else
 			{
-				nSize = portSocket.Available;
-				if (nSize > 1024)
-					nSize = 1024;
-				if (nSize > 0)
-					portSocket.Receive(buf, 0, nSize, SocketFlags.None);
+				try
+				{
+					nSize = portSocket.Available;
+					if (nSize > 1024)
+						nSize = 1024;
+					if (nSize > 0)
+						portSocket.Receive(buf, 0, nSize, SocketFlags.None);
+				}
+				catch
+				{
+					nSize = 0;
+					parent.WndStatus(nDev, "TCP Receive Error");
+				}
 			}
 
 			if (nRxRdPtr == nRxWrPtr || (nRxRdPtr < nRxWrPtr && nSize < nRxRdPtr + 30000 - nRxWrPtr)
