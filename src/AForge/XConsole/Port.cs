@@ -440,7 +440,7 @@ namespace XConsole
 			{
 				try
 				{
-					portSerial.Write(str);
+					portSerial.Write(System.Text.Encoding.GetEncoding(28591).GetBytes(str), 0, str.Length);
 				}
 				catch
 				{
