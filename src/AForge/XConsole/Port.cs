@@ -581,6 +581,7 @@ namespace XConsole
 		{
 			parent.ProgRecall(nDev, 0);
 			parent.Block(nDev, false);
+			bBlock = false;
 			bUpload = false;
 			if (bFlag)
 			{
@@ -632,6 +633,7 @@ namespace XConsole
 		{
 			parent.ProgRecall(nDev, 0);
 			parent.Block(nDev, false);
+			bBlock = false;
 			bDownload = false;
 			if (bFlag)
 			{
@@ -841,6 +843,7 @@ namespace XConsole
 						bCommError = true;
 						WndStatus("Connection Error");
 						bUpSyncRequired = true;
+						bBlock = false;
 						for (i = 0; i < 2; i++)
 							for (j = 0; j < 8; j++)
 								doc.DatSet("Int_MTR0", nDev, i, j, 0, 0, false, false);
