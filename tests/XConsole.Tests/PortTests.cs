@@ -20,6 +20,8 @@ public class PortTests : IDisposable
 	System.Windows.Forms.Timer timerMsg = new System.Windows.Forms.Timer { Interval = 100 };
 	WndFrame wnd;
 	Device dev;
+	List<Process> listSocat = new List<Process>();
+	string strPty = "/dev/ttyUSB8";
 	string strDir = Path.Combine(Path.GetTempPath(), "xconsole-" + Guid.NewGuid().ToString("N"));
 
 	public PortTests()
@@ -40,6 +42,8 @@ public class PortTests : IDisposable
 	public void Dispose()
 	{
 		timerMsg.Dispose();
+		listSocat.ForEach(Kill);
+		File.Delete(strPty);
 		if (wnd != null)
 			wnd.port[0].Dispose();
 		Directory.Delete(strDir, true);
@@ -73,6 +77,30 @@ public class PortTests : IDisposable
 			StartDevice();
 		wnd = new WndFrame(args.Length > 0 ? args : new[] { "127.0.0.1", "" + dev.nPort });
 		Assert.True(Pump(() => wnd.doc.bUpsyncPass[0] && Status() == "Connection OK", 20));
+	}
+
+	// socat joins the device to a pty linked as strPty, or to a TCP port of its own that the test can cut
+	Process Socat(string strFrom)
+	{
+		Process socat = Process.Start("socat", strFrom + " tcp:127.0.0.1:" + dev.nPort);
+		listSocat.Add(socat);
+		return socat;
+	}
+
+	static void Kill(Process socat)
+	{
+		if (!socat.HasExited)
+			socat.Kill();
+		socat.WaitForExit();
+	}
+
+	void ConnectSerial()
+	{
+		StartDevice();
+		File.Delete(strPty);
+		Socat("pty,raw,echo=0,link=" + strPty);
+		Assert.True(Pump(() => File.Exists(strPty), 10));
+		Connect(strPty, "115200");
 	}
 
 	void Menu(string strItem)
@@ -171,22 +199,57 @@ public class PortTests : IDisposable
 	[Fact]
 	public void UpSyncOverSerialPty()
 	{
-		string strPty = "/dev/ttyUSB8";
+		ConnectSerial();
+		Assert.Equal("Stage Left", wnd.doc.strDevName[0]);
+	}
+
+	// The link comes back: the device is read twice, so that the up sync that it may require lies between
+	void LinkBack(string strPort)
+	{
+		Socat("tcp-listen:" + strPort + ",reuseaddr");
+		int nLevel = dev.nLevel[0];
+		Assert.True(Pump(() => (dev.nLevel[0] - nLevel + 64) % 64 >= 2, 30));
+	}
+
+	[Fact]
+	public void TcpLinkComesBackAfterAFailedConnectOrALostLink()
+	{
 		StartDevice();
-		File.Delete(strPty);
-		using (Process socat = Process.Start("socat", "pty,raw,echo=0,link=" + strPty + " tcp:127.0.0.1:" + dev.nPort))
-			try
-			{
-				Assert.True(Pump(() => File.Exists(strPty), 10));
-				Connect(strPty, "115200");
-				Assert.Equal("Stage Left", wnd.doc.strDevName[0]);
-			}
-			finally
-			{
-				socat.Kill();
-				socat.WaitForExit();
-				File.Delete(strPty);
-			}
+		TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		string strPort = "" + ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		wnd = new WndFrame(new[] { "127.0.0.1", strPort });
+		Assert.True(Pump(() => Status() == "TCP Connect CallBack Error", 10));
+		LinkBack(strPort);
+
+		// An up sync whose answer the lost link takes gives the device back at the Connection Error
+		dev.bPause = true;
+		Menu("Up Sync");
+		Pump(() => false, 1);
+		Kill(listSocat.Last());
+		dev.bPause = false;
+		LinkBack(strPort);
+
+		// An upload or a download that ends while the link is lost gives it back at once, with no Connection Error
+		wnd.port[0].Upload(Path.Combine(strDir, "packed.xpd"));
+		Assert.True(Pump(() => Status() == "Upload: Recalling Preset 3", 20));
+		Kill(listSocat.Last());
+		// Two writes find the link lost before the upload ends
+		wnd.Send(true, "XTP0", 0, 1, 0, 0, -1, 1);
+		wnd.Send(true, "XTP0", 0, 1, 1, 0, -1, 1);
+		Assert.True(Pump(() => listMsg.Contains("Upload Failed"), 20));
+		int nStatus = listStatus.Count;
+		LinkBack(strPort);
+		Assert.DoesNotContain("Connection Error", listStatus.Skip(nStatus));
+
+		Kill(listSocat.Last());
+		Assert.True(Pump(() => !wnd.port[0].bConnect, 20));
+		wnd.port[0].Download(Path.Combine(strDir, "missing.xpd"));
+		Assert.True(Pump(() => listMsg.Contains("Download Failed"), 10));
+		nStatus = listStatus.Count;
+		LinkBack(strPort);
+		Assert.DoesNotContain("Connection Error", listStatus.Skip(nStatus));
 	}
 
 	[Fact]
@@ -248,20 +311,25 @@ public class PortTests : IDisposable
 		Assert.Equal(9, dev.mapDat["XTP0 1 6 0"]);
 	}
 
-	[Fact]
-	public void UpgradeSendsTheImageToTheBootLoader()
+	[Theory]
+	[InlineData(false, "5A")]
+	[InlineData(true, "A5")]
+	public void UpgradeSendsTheImageToTheBootLoader(bool bSerial, string strID)
 	{
-		Connect();
+		if (bSerial)
+			ConnectSerial();
+		else
+			Connect();
 		byte[] nImage = new byte[524288];
 		new Random(5).NextBytes(nImage);
-		nImage[524286] = (byte)'5';
-		nImage[524287] = (byte)'A';
+		nImage[524286] = (byte)strID[0];
+		nImage[524287] = (byte)strID[1];
 		File.WriteAllBytes(Path.Combine(strDir, "fw.bin"), nImage);
 		wnd.port[0].Upgrade(Path.Combine(strDir, "fw.bin"));
 		Assert.True(Pump(() => listMsg.Contains("Upgrade Successful. Please turn Device OFF then ON for normal operation."), 60));
 		Assert.Contains("Upgrading 50%", listStatus);
 		Assert.Equal("Upgrade Successful. Please turn Device OFF then ON.", Status());
-		Assert.Equal(0x5A, dev.nImageId);
+		Assert.Equal(Convert.ToInt32(strID, 16), dev.nImageId);
 		Assert.Equal(nImage.Take(128 * 2050), File.ReadAllBytes(Path.Combine(strDir, "image.bin")));
 	}
 }
