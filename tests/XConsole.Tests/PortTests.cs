@@ -80,11 +80,9 @@ public class PortTests : IDisposable
 	}
 
 	// socat joins the device to a pty linked as strPty, or to a TCP port of its own that the test can cut
-	Process Socat(string strFrom)
+	void Socat(string strFrom)
 	{
-		Process socat = Process.Start("socat", strFrom + " tcp:127.0.0.1:" + dev.nPort);
-		listSocat.Add(socat);
-		return socat;
+		listSocat.Add(Process.Start("socat", strFrom + " tcp:127.0.0.1:" + dev.nPort));
 	}
 
 	static void Kill(Process socat)
