@@ -917,22 +917,22 @@ namespace XConsole
 											for (i = 0, str = ""; i < j; i++)
 												str += (char)RxPeek(k++);
 										}
-										else if ((n == 9)/*type*/)
+										else if (n == 9) // Type
 										{
 											num[0] = RxPeek(k++);
 											d2 = sys.ConvAscToNum(num, 0, 1); // Type
 										}
-										else if ((n == 10)/*unit2*/)
+										else if (n == 10) // Unit2
 										{
 											num[0] = RxPeek(k++);
 											d3 = sys.ConvAscToNum(num, 0, 1); // Unit2
 										}
-										else if ((n == 11)/*unit3*/)
+										else if (n == 11) // Unit3
 										{
 											num[0] = RxPeek(k++);
 											d4 = sys.ConvAscToNum(num, 0, 1); // Unit3
 										}
-										else if ((n == 12)/*unit4*/)
+										else if (n == 12) // Unit4
 										{
 											num[0] = RxPeek(k++);
 											sys.ConvAscToNum(num, 0, 1); // Unit4, ignored
