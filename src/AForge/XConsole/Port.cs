@@ -716,7 +716,7 @@ namespace XConsole
 			byte c;
 			byte[] num = new byte[nFileBlockSize];
 			string str;
-			int d1, d2, d3, d4;
+			int nValue, nType, nUnit2, nUnit3;
 			bool bForce = false;
 			int nTimer = 1000 / timer0.Interval;
 
@@ -885,7 +885,7 @@ namespace XConsole
 						break;
 
 					str = "";
-					d4 = d3 = d2 = d1 = m = 0;
+					nUnit3 = nUnit2 = nType = nValue = m = 0;
 
 					// Look for STX - end
 					for (i = 0; i < RxCount(); i++)
@@ -920,17 +920,17 @@ namespace XConsole
 										else if (n == 9) // Type
 										{
 											num[0] = RxPeek(k++);
-											d2 = sys.ConvAscToNum(num, 0, 1); // Type
+											nType = sys.ConvAscToNum(num, 0, 1);
 										}
 										else if (n == 10) // Unit2
 										{
 											num[0] = RxPeek(k++);
-											d3 = sys.ConvAscToNum(num, 0, 1); // Unit2
+											nUnit2 = sys.ConvAscToNum(num, 0, 1);
 										}
 										else if (n == 11) // Unit3
 										{
 											num[0] = RxPeek(k++);
-											d4 = sys.ConvAscToNum(num, 0, 1); // Unit3
+											nUnit3 = sys.ConvAscToNum(num, 0, 1);
 										}
 										else if (n == 12) // Unit4
 										{
@@ -942,113 +942,113 @@ namespace XConsole
 											j = n - 16 + 1;
 											for (i = 0; i < j; i++)
 												num[i] = RxPeek(k++);
-											d1 = sys.ConvAscToNum(num, 0, j); // Digit
+											nValue = sys.ConvAscToNum(num, 0, j);
 										}
 										else if (n == 31) // Integer Data
 										{
 											if (str == "%NV0")
 											{
-												strDevVerReg = strDevVerReg.Insert(d4, Convert.ToString((char)d1));
-												if (d4 < (strDevVerReg.Length - 1))
-													strDevVerReg = strDevVerReg.Remove(d4 + 1, 1);
+												strDevVerReg = strDevVerReg.Insert(nUnit3, Convert.ToString((char)nValue));
+												if (nUnit3 < (strDevVerReg.Length - 1))
+													strDevVerReg = strDevVerReg.Remove(nUnit3 + 1, 1);
 											}
 											else if (str == "%MP0")
 											{
-												if (d1 != 0)
-													doc.bDevMicEnable[nDev, d4] = true;
+												if (nValue != 0)
+													doc.bDevMicEnable[nDev, nUnit3] = true;
 												else
-													doc.bDevMicEnable[nDev, d4] = false;
+													doc.bDevMicEnable[nDev, nUnit3] = false;
 											}
 											else if (str == "%PH0")
 											{
-												if (d1 != 0)
-													doc.bDevMicPhantom[nDev, d4] = true;
+												if (nValue != 0)
+													doc.bDevMicPhantom[nDev, nUnit3] = true;
 												else
-													doc.bDevMicPhantom[nDev, d4] = false;
+													doc.bDevMicPhantom[nDev, nUnit3] = false;
 											}
 											else if (str == "%bM0")
 											{
-												if (d1 == 0)
+												if (nValue == 0)
 													doc.bDevMicExist[nDev] = false;
 												else
 													doc.bDevMicExist[nDev] = true;
 											}
 											else if (str == "%NP0")
 											{
-												strDevProductNameReg = strDevProductNameReg.Insert(d4, Convert.ToString(Convert.ToChar(d1)));
-												if (d4 < (strDevProductNameReg.Length - 1))
-													strDevProductNameReg = strDevProductNameReg.Remove(d4 + 1, 1);
+												strDevProductNameReg = strDevProductNameReg.Insert(nUnit3, Convert.ToString(Convert.ToChar(nValue)));
+												if (nUnit3 < (strDevProductNameReg.Length - 1))
+													strDevProductNameReg = strDevProductNameReg.Remove(nUnit3 + 1, 1);
 											}
 											else if (str == "%EN0")
 											{
-												if (d4 < 4)
-													doc.nDevIP[d4] = d1;
-												else if (d4 < 8)
-													doc.nDevGateway[d4 - 4] = d1;
-												else if (d4 < 12)
-													doc.nDevSubnet[d4 - 8] = d1;
+												if (nUnit3 < 4)
+													doc.nDevIP[nUnit3] = nValue;
+												else if (nUnit3 < 8)
+													doc.nDevGateway[nUnit3 - 4] = nValue;
+												else if (nUnit3 < 12)
+													doc.nDevSubnet[nUnit3 - 8] = nValue;
 											}
 											else if (str == "%nN0")
 											{
-												if (d4 == 0)
-													doc.nDevNetworkID = d1;
+												if (nUnit3 == 0)
+													doc.nDevNetworkID = nValue;
 											}
 											else if (str == "%ND0")
 											{
-												strDevNameReg = strDevNameReg.Insert(d4, Convert.ToString(sys.CharDecode(d1)));
-												if (d4 < (strDevNameReg.Length - 1))
-													strDevNameReg = strDevNameReg.Remove(d4 + 1, 1);
+												strDevNameReg = strDevNameReg.Insert(nUnit3, Convert.ToString(sys.CharDecode(nValue)));
+												if (nUnit3 < (strDevNameReg.Length - 1))
+													strDevNameReg = strDevNameReg.Remove(nUnit3 + 1, 1);
 											}
 											else if (str == "%PN0")
 											{
-												strProgNameReg = strProgNameReg.Insert(d4, Convert.ToString(sys.CharDecode(d1)));
-												if (d4 < (strProgNameReg.Length - 1))
-													strProgNameReg = strProgNameReg.Remove(d4 + 1, 1);
+												strProgNameReg = strProgNameReg.Insert(nUnit3, Convert.ToString(sys.CharDecode(nValue)));
+												if (nUnit3 < (strProgNameReg.Length - 1))
+													strProgNameReg = strProgNameReg.Remove(nUnit3 + 1, 1);
 											}
 											else if (str == "%LK0")
 											{
-												if (d4 < 18)
-													doc.nDevLock[nDev, d4] = d1;
+												if (nUnit3 < 18)
+													doc.nDevLock[nDev, nUnit3] = nValue;
 											}
 											else if (str == "%LP0")
 											{
-												strLockPasswordReg = strLockPasswordReg.Insert(d4, Convert.ToString(sys.CharDecode(d1)));
-												if (d4 < (strLockPasswordReg.Length - 1))
-													strLockPasswordReg = strLockPasswordReg.Remove(d4 + 1, 1);
+												strLockPasswordReg = strLockPasswordReg.Insert(nUnit3, Convert.ToString(sys.CharDecode(nValue)));
+												if (nUnit3 < (strLockPasswordReg.Length - 1))
+													strLockPasswordReg = strLockPasswordReg.Remove(nUnit3 + 1, 1);
 											}
 											else if (str == "%nS0")
 											{
-												if (d1 <= 1)
-													doc.nDevSampling[nDev] = d1;
+												if (nValue <= 1)
+													doc.nDevSampling[nDev] = nValue;
 											}
 											else if (str == "%PO0")
 											{
-												doc.nDevOemProgNum[nDev] = d1;
+												doc.nDevOemProgNum[nDev] = nValue;
 											}
 											else if (str == "%Pn0")
 											{
-												doc.nProgNum[nDev] = d1;
+												doc.nProgNum[nDev] = nValue;
 											}
 											else if (str == "%Pb0")
 											{
-												if (d1 > 0)
+												if (nValue > 0)
 													doc.bProgModified[nDev] = true;
 												else
 													doc.bProgModified[nDev] = false;
 											}
 											else if (str == "%TP0")
 											{
-												if (d4 < 4)
+												if (nUnit3 < 4)
 												{
-													d2 = 1;
-													d3 = d4 * 2;
-													d4 = 0;
-													doc.DatSet("Int_XTP0", nDev, d2, d3, d4, d1, false, false);
-													doc.DatSet("Int_XTP0", nDev, d2, d3 + 1, d4, d1, false, false);
+													nType = 1;
+													nUnit2 = nUnit3 * 2;
+													nUnit3 = 0;
+													doc.DatSet("Int_XTP0", nDev, nType, nUnit2, nUnit3, nValue, false, false);
+													doc.DatSet("Int_XTP0", nDev, nType, nUnit2 + 1, nUnit3, nValue, false, false);
 												}
 											}
 											else
-												doc.DatSet(datInfo.GetTitleFromMod(str), nDev, d2, d3, d4, d1, false, false);
+												doc.DatSet(datInfo.GetTitleFromMod(str), nDev, nType, nUnit2, nUnit3, nValue, false, false);
 										}
 										else if (n == 2) // Message code
 										{
@@ -1069,7 +1069,7 @@ namespace XConsole
 											}
 											else if (str == "%PD0")
 											{
-												if (d1 == 0)
+												if (nValue == 0)
 												{
 													bBlock = false;
 													UpSync(true);
@@ -1077,7 +1077,7 @@ namespace XConsole
 											}
 											else if (str == "%SD0")
 											{
-												if (d1 == 0)
+												if (nValue == 0)
 												{
 													parent.Block(nDev, false);
 													bBlock = false;
@@ -1110,13 +1110,13 @@ namespace XConsole
 											}
 											else if (str == "%nI0")
 											{
-												if (d1 <= 8)
-													doc.nDevChInCount[nDev] = d1;
+												if (nValue <= 8)
+													doc.nDevChInCount[nDev] = nValue;
 											}
 											else if (str == "%nO0")
 											{
-												if (d1 <= 8)
-													doc.nDevChOutCount[nDev] = d1;
+												if (nValue <= 8)
+													doc.nDevChOutCount[nDev] = nValue;
 											}
 											else if (str == "%NP0")
 											{
@@ -1150,8 +1150,8 @@ namespace XConsole
 											}
 											else if (str == "%PN0")
 											{
-												if (d3 < 30)
-													doc.strDevProgName[nDev, d3] = sys.StrSpaceConv(sys.StrShrink(strProgNameReg));
+												if (nUnit2 < 30)
+													doc.strDevProgName[nDev, nUnit2] = sys.StrSpaceConv(sys.StrShrink(strProgNameReg));
 											}
 											else if (!bBlock)
 												parent.WndDatUpdateAll();
